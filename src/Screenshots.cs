@@ -43,7 +43,7 @@ public static class Screenshots
         });
         steps.Enqueue(() =>
         {
-            var eula = BrimeVia.Shared.LorvarelEulaWindow.Build("LORVAREL Backup", out _, false);
+            var eula = LORVARELStudios.Shared.LorvarelEulaWindow.Build("LORVAREL Backup", out _, false);
             eula.Show();
             After(600, () => { Save(eula, Path.Combine(folder, "eula.png")); eula.Close(); });
         });
