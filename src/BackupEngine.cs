@@ -48,6 +48,7 @@ public static class BackupEngine
         BackupJob job = run.Job;
         CancellationToken ct = run.Cancel.Token;
         var record = new RunRecord { Started = DateTime.Now, Full = run.Full };
+        run.Started = record.Started;
         Log? log = null;
 
         try

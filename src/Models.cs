@@ -6,10 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace LantaTix;
 
-public enum ScheduleKind { Manual, Hourly, Daily, Weekly }
-
-public enum RunOutcome { Success, SuccessWithProblems, Failed, Cancelled }
-
 /// <summary>
 /// NextAfter always returns a time strictly after the given moment. For a daily run at 2:00, after
 /// 1:30 gives 2:00 the same day, and after exactly 2:00 gives 2:00 the next day. Weekly looks
