@@ -77,6 +77,9 @@ public static class BackupEngine
             opened.Line("");
 
             var plan = new List<CopyItem>();
+            // Selected files all land in the destination under their own names, so a second file
+            // whose name is taken would be copied over the first; it is skipped instead.
+            var fileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string entry in job.Sources)
             {
                 ct.ThrowIfCancellationRequested();
@@ -86,7 +89,10 @@ public static class BackupEngine
 
                 if (File.Exists(source))
                 {
-                    PlanSingleFile(source, destination, plan, run);
+                    if (fileNames.Add(Path.GetFileName(source)))
+                        PlanSingleFile(source, destination, plan, run);
+                    else
+                        Problem(run, opened, source, "another selected file has the same name, so it was skipped");
                 }
                 else if (Directory.Exists(source))
                 {
@@ -207,7 +213,7 @@ public static class BackupEngine
                     ? "1 item was skipped"
                     : $"{record.Problems:N0} items were skipped";
                 record.Message = record.FilesCopied == 0
-                    ? "Nothing new to copy, " + skipped
+                    ? (Interlocked.Read(ref run.FilesToCopy) == 0 ? "Nothing new to copy, " : "Nothing could be copied, ") + skipped
                     : "Copied " + copied + ", " + skipped;
             }
             else
@@ -224,6 +230,7 @@ public static class BackupEngine
             // A cancel during the scan lands here, with no copy summary.
             record.Outcome = RunOutcome.Cancelled;
             record.Message = "Cancelled";
+            record.FilesChecked = Interlocked.Read(ref run.FilesChecked);
             record.Problems = run.Problems;
             return Finish(record, log);
         }
@@ -231,6 +238,7 @@ public static class BackupEngine
         {
             // This can also be reached before the log opens. Fail then gets a null log and nothing
             // is written.
+            record.FilesChecked = Interlocked.Read(ref run.FilesChecked);
             record.Problems = run.Problems;
             return Fail(record, Explain(ex), log);
         }

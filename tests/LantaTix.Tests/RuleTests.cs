@@ -44,6 +44,13 @@ public class RuleTests : TempFolder
         Assert.True(File.Exists(Path.Combine(Root, "dest", "Work", "a.txt")));
         Assert.False(File.Exists(Path.Combine(Root, "dest", "Work", "b.txt.lantatix-part")));
         Assert.True(File.Exists(Path.Combine(Root, "dest", "c.txt")));
+
+        // A second selected file of the same name is skipped, not copied over the first.
+        string other = Path.Combine(Folder("Other"), "c.txt");
+        File.WriteAllText(other, "other c");
+        var twice = Run(Job("Twice", file, other));
+        Assert.Equal(RunOutcome.Warnings, twice.Outcome);
+        Assert.Equal("c.txt", File.ReadAllText(Path.Combine(Root, "dest", "c.txt")));
     }
 
     [Fact]
