@@ -11,12 +11,10 @@ public sealed class Tray : IDisposable
 {
     private readonly NotifyIcon _icon;
     private readonly BackupService _service;
-    private readonly Action _show;
 
     public Tray(BackupService service, Action show, Action exit)
     {
         _service = service;
-        _show = show;
 
         var menu = new ContextMenuStrip
         {
@@ -67,7 +65,7 @@ public sealed class Tray : IDisposable
         var text = _service.Current is { } run
             ? "LORVAREL Backup - backing up " + run.Job.Name
             : _service.NextScheduled() is { } next
-                ? "LORVAREL Backup - next: " + next.Item1.Name + ", " + Format.Upcoming(next.Item2)
+                ? "LORVAREL Backup - next: " + next.Job.Name + ", " + Format.Upcoming(next.When)
                 : "LORVAREL Backup";
         // The prefix "LORVAREL Backup - backing up " is 28 characters, which leaves 35 for the job
         // name before the cut.
