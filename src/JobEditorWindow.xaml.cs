@@ -46,7 +46,7 @@ public partial class JobEditorWindow : Window
     /// <summary>The job being edited. Untouched on CANCEL.</summary>
     public BackupJob Job { get; }
 
-    public JobEditorWindow(BackupJob job)
+    public JobEditorWindow(BackupJob? job)
     {
         _isNew = job == null;
         Job = job ?? new BackupJob { Name = DefaultName };
@@ -355,7 +355,7 @@ public partial class JobEditorWindow : Window
         bool useSubfolders = SubfolderBox.IsChecked == true;
         Schedule schedule = ReadSchedule();
 
-        string error = null;
+        string? error = null;
         if (name.Length == 0)
         {
             error = "Give this backup a name.";
