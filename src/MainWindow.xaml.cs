@@ -11,11 +11,11 @@ namespace LantaTix;
 
 public partial class MainWindow : Window
 {
+    private readonly BackupService _service;
     /// <summary>
     /// The collection only changes inside Sync, which adds and removes cards but never rebuilds
     /// one, so a card's live row stays in place across refreshes.
     /// </summary>
-    private readonly BackupService _service;
     private readonly ObservableCollection<JobCard> _cards = new();
     private readonly DispatcherTimer _refresh;
     private bool _startsWithWindows;
