@@ -70,7 +70,7 @@ public class JobTests : TempFolder
     public void StartAll_RunsEveryBackupOnce_AndStartIgnoresOneAlreadyWaiting()
     {
         var service = new BackupService();
-        var a = Job("A", Folder("A", "a.txt"));
+        var a = Job("A", BigFolder("A"));
         var b = Job("B", Folder("B", "b.txt"));
         service.AddOrUpdate(a);
         service.AddOrUpdate(b);
